@@ -137,6 +137,8 @@ namespace Syncfusion.XlsIO
 
         internal NpoiWorkbook Npoi { get; }
 
+        internal DataFormatter Formatter { get; } = new(CultureInfo.InvariantCulture);
+
         public IReadOnlyList<IWorksheet> Worksheets { get; }
 
         public IStyles Styles => this;
@@ -220,7 +222,6 @@ namespace Syncfusion.XlsIO
 
     internal class Range : IRange
     {
-        private static readonly DataFormatter _formatter = new(CultureInfo.InvariantCulture);
         private readonly Worksheet _sheet;
         private readonly CellRangeAddress _address;
 
@@ -251,7 +252,7 @@ namespace Syncfusion.XlsIO
         [AllowNull]
         public string Text
         {
-            get => _formatter.FormatCellValue(_sheet.Npoi.GetRow(_address.FirstRow)?.GetCell(_address.FirstColumn));
+            get => _sheet.Workbook.Formatter.FormatCellValue(_sheet.Npoi.GetRow(_address.FirstRow)?.GetCell(_address.FirstColumn));
             set => ForEachCell(cell => cell.SetCellValue(value));
         }
 

@@ -101,9 +101,9 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business.Tests
         }
 
         // A row of a payment statement, from column B.
-        public static string[] PaymentRow(string transactionId, string amount = "100000", string date = "10/12/2026 12:00:00", string orderNumber = "")
+        public static string[] PaymentRow(string transactionId, string amount = "100000", string date = "10/12/2026 12:00:00")
         {
-            return new[] { "1", "VTP001", "APP", "Ví Viettel", orderNumber == "" ? "DH" + transactionId : orderNumber, "HD01", transactionId, amount, amount, "Nguyễn Văn A", "0987654321", "9704", date, "Thành công" };
+            return new[] { "1", "VTP001", "APP", "Ví Viettel", "DH" + transactionId, "HD01", transactionId, amount, amount, "Nguyễn Văn A", "0987654321", "9704", date, "Thành công" };
         }
 
         // A row of a thu hộ statement, from column B.
