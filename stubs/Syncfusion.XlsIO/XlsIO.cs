@@ -233,26 +233,24 @@ namespace Syncfusion.XlsIO
 
         public IRange this[string address] => new Range(_sheet, CellRangeAddress.ValueOf(address));
 
+        private ICell? TopLeftCell => _sheet.Npoi.GetRow(_address.FirstRow)?.GetCell(_address.FirstColumn);
+
         public string Value
         {
-            get
+            get => TopLeftCell?.CellType switch
             {
-                ICell? cell = _sheet.Npoi.GetRow(_address.FirstRow)?.GetCell(_address.FirstColumn);
-                return cell?.CellType switch
-                {
-                    null or CellType.Blank => "",
-                    CellType.String => cell.StringCellValue,
-                    CellType.Numeric => cell.NumericCellValue.ToString(CultureInfo.InvariantCulture),
-                    _ => cell.ToString() ?? ""
-                };
-            }
+                null or CellType.Blank => "",
+                CellType.String => TopLeftCell.StringCellValue,
+                CellType.Numeric => TopLeftCell.NumericCellValue.ToString(CultureInfo.InvariantCulture),
+                _ => TopLeftCell.ToString() ?? ""
+            };
             set => ForEachCell(cell => cell.SetCellValue(value));
         }
 
         [AllowNull]
         public string Text
         {
-            get => _sheet.Workbook.Formatter.FormatCellValue(_sheet.Npoi.GetRow(_address.FirstRow)?.GetCell(_address.FirstColumn));
+            get => _sheet.Workbook.Formatter.FormatCellValue(TopLeftCell);
             set => ForEachCell(cell => cell.SetCellValue(value));
         }
 

@@ -115,7 +115,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business.Tests
         // A statement made from the shipped template of its kind.
         public string Statement(string typeTransactionControl, params string[][] rows)
         {
-            IWorkbook workbook = new ExcelEngine().Excel.Workbooks.Open(new MemoryStream(File.ReadAllBytes(Path.Combine(WebRoot, "Templates", $"Template_import_thong_tin_giao_dich_viettel{(typeTransactionControl == "thuho" ? "_thuho" : "")}.xls"))));
+            IWorkbook workbook = OpenWorkbook(File.ReadAllBytes(Path.Combine(WebRoot, "Templates", $"Template_import_thong_tin_giao_dich_viettel{(typeTransactionControl == "thuho" ? "_thuho" : "")}.xls")));
             for (int row = 0; row < rows.Length; row++)
             {
                 for (int column = 0; column < rows[row].Length; column++)
@@ -156,10 +156,12 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business.Tests
             return Run<OrderServiceDbContext, List<OrderFormPaymentTransactionControlEntity>>(x => x.PaymentTransactionControls.OrderBy(c => c.TransactionId).ToListAsync());
         }
 
-        public static IWorksheet Open(byte[] content)
+        public static IWorkbook OpenWorkbook(byte[] content)
         {
-            return new ExcelEngine().Excel.Workbooks.Open(new MemoryStream(content)).Worksheets[0];
+            return new ExcelEngine().Excel.Workbooks.Open(new MemoryStream(content));
         }
+
+        public static IWorksheet Open(byte[] content) => OpenWorkbook(content).Worksheets[0];
 
         public void Dispose()
         {

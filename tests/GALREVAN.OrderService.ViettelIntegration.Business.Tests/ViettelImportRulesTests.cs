@@ -47,7 +47,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business.Tests
         public async Task Import_RefusesAStatementWhoseHeadersDifferFromTheTemplate()
         {
             string renamedHeader = _host.Statement("", PaymentRow("VT01"));
-            IWorkbook workbook = new ExcelEngine().Excel.Workbooks.Open(new MemoryStream(File.ReadAllBytes(renamedHeader)));
+            IWorkbook workbook = OpenWorkbook(File.ReadAllBytes(renamedHeader));
             workbook.Worksheets[0].Range["H11"].Text = "Mã giao dịch";
             using (FileStream output = File.Create(renamedHeader))
             {
