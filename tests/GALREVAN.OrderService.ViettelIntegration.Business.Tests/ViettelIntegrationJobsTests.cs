@@ -61,7 +61,9 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business.Tests
         public async Task Export_FillsTheTemplateWithTwoRowsPerTransaction()
         {
             await _host.AddPayments(Payment("VT01", 100000), Payment("VT02", 250000));
-            TransactionControlPeriodEntity period = await _host.Import("", PaymentRow("VT01"), PaymentRow("VT02"));
+            string[] unreadableOriginalAmount = PaymentRow("VT02");
+            unreadableOriginalAmount[7] = "250.000 đ";
+            TransactionControlPeriodEntity period = await _host.Import("", PaymentRow("VT01"), unreadableOriginalAmount);
 
             IWorksheet sheet = Open(await _host.Run<ITransactionControlImportExport, byte[]>(x => x.HandleExportExcel(ViettelHost.ApplicationId, period.Id, "")));
 
@@ -69,8 +71,9 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business.Tests
             Assert.Equal("Từ ngày 01-12-2026 đến ngày 31-12-2026", sheet.Range["C6"].Value);
             Assert.Equal(new[] { "1", "Thông tin đối soát", "VT01", "Khớp thanh toán" }, new[] { "B12", "C12", "I12", "Q12" }.Select(x => sheet.Range[x].Value));
             Assert.Equal(new[] { "Thông tin thanh toán", "VT01", "250000" }, new[] { "C13", "I13", "K15" }.Select(x => sheet.Range[x].Value));
-            Assert.Equal(new[] { "2", "Lệch thanh toán" }, new[] { "B14", "Q14" }.Select(x => sheet.Range[x].Value));
+            Assert.Equal(new[] { "2", "0", "Lệch thanh toán" }, new[] { "B14", "J14", "Q14" }.Select(x => sheet.Range[x].Value));
             await Assert.ThrowsAsync<KeyNotFoundException>(() => _host.Run<ITransactionControlImportExport>(x => x.HandleExportExcel(ViettelHost.ApplicationId, Guid.NewGuid(), "")));
+            await Assert.ThrowsAsync<KeyNotFoundException>(() => _host.Run<ITransactionControlImportExport>(x => x.HandleExportExcel(Guid.NewGuid(), period.Id, "")));
         }
 
         [Fact]

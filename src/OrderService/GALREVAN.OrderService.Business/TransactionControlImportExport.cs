@@ -68,7 +68,7 @@ namespace GALREVAN.OrderService.Business
             workbook.Close();
 
             List<BaseOrderFormPaymentEntity> payments = await _orderPaymentRepository.GetByTransactionIdsAsync(applicationId, transactionControlsValid.Select(x => x.TransactionId!));
-            HandleWriteTransactionControlResultToFile(transactionControlPeriod.Id, transactionControlsValid, payments, false, typeTransactionControl);
+            await HandleWriteTransactionControlResultToFile(transactionControlPeriod.Id, transactionControlsValid, payments, false, typeTransactionControl);
             await _transactionControlPeriodRepository.SaveAsync(applicationId, transactionControlPeriod);
             await _paymentTransactionControlRepository.SaveAsync(applicationId, transactionControlsValid);
         }
@@ -93,12 +93,12 @@ namespace GALREVAN.OrderService.Business
         {
             List<OrderFormPaymentTransactionControlEntity> transactionControls = await _paymentTransactionControlRepository.GetAllByPeriodAsync(applicationId, periodId);
             List<BaseOrderFormPaymentEntity> payments = await _orderPaymentRepository.GetByTransactionIdsAsync(applicationId, transactionControls.Select(x => x.TransactionId!));
-            HandleWriteTransactionControlResultToFile(periodId, transactionControls, payments, true, typeTransactionControl);
+            await HandleWriteTransactionControlResultToFile(periodId, transactionControls, payments, true, typeTransactionControl);
         }
 
         protected abstract Task<List<OrderFormPaymentTransactionControlEntity>> HandleValidateCellExcel(Guid applicationId, IWorksheet sheet, int totalRecords, TransactionControlPeriodEntity transactionControlPeriod, string typeTransactionControl);
 
-        protected abstract void HandleWriteTransactionControlResultToFile(Guid periodId, IEnumerable<OrderFormPaymentTransactionControlEntity> transactionControlsValid, IEnumerable<BaseOrderFormPaymentEntity> payments, bool isRefreshData, string typeTransactionControl);
+        protected abstract Task HandleWriteTransactionControlResultToFile(Guid periodId, IEnumerable<OrderFormPaymentTransactionControlEntity> transactionControlsValid, IEnumerable<BaseOrderFormPaymentEntity> payments, bool isRefreshData, string typeTransactionControl);
 
         protected abstract void HandleFillValueExportExcel(IWorkbook workbook, string fileContent, TransactionControlPeriodEntity period, string typeTransactionControl);
 

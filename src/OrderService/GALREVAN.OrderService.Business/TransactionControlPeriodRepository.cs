@@ -30,7 +30,7 @@ namespace GALREVAN.OrderService.Business
         public virtual async Task<TransactionControlPeriodEntity?> FindAsync(Guid applicationId, Guid id)
         {
             TransactionControlPeriodEntity? entity = _cacheService.Get<TransactionControlPeriodEntity>(CacheKey(id));
-            if (entity == null)
+            if (entity == null || entity.ApplicationId != applicationId)
             {
                 entity = await _dataContext.TransactionControlPeriods.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
                 if (entity != null)

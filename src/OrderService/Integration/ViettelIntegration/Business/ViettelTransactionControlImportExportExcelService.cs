@@ -335,7 +335,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
             return transactionControlsValid;
         }
 
-        protected override async void HandleWriteTransactionControlResultToFile(Guid periodId, IEnumerable<OrderFormPaymentTransactionControlEntity> transactionControlsValid, IEnumerable<BaseOrderFormPaymentEntity> payments, bool isRefreshData, string typeTransactionControl)
+        protected override async Task HandleWriteTransactionControlResultToFile(Guid periodId, IEnumerable<OrderFormPaymentTransactionControlEntity> transactionControlsValid, IEnumerable<BaseOrderFormPaymentEntity> payments, bool isRefreshData, string typeTransactionControl)
         {
             List<ViettelTransactionControlResponseModel> listViettelTransactionControlResponseModel = new();
 
@@ -429,7 +429,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
                     sheet.Range[$"I{transactionIndex + row}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
                     sheet.Range[$"I{transactionIndex + row}"].CellStyle.Font.Color = transaction?.AutoCheckMatchResult?.TransactionIdMatch == true ? ExcelKnownColors.Green : ExcelKnownColors.Red;
 
-                    sheet.Range[$"J{transactionIndex + row}"].Number = isThuHo ? Double.Parse((transaction?.TransactionControl?.Amount ?? 0).ToString()) : (transaction?.TransactionControl != null && !String.IsNullOrEmpty(transaction.TransactionControl.GetMetadataValue("SoTienGoc")) ? Double.Parse(transaction.TransactionControl.GetMetadataValue("SoTienGoc")) : 0);
+                    sheet.Range[$"J{transactionIndex + row}"].Number = isThuHo ? Double.Parse((transaction?.TransactionControl?.Amount ?? 0).ToString()) : (transaction?.TransactionControl != null && !String.IsNullOrEmpty(transaction.TransactionControl.GetMetadataValue("SoTienGoc")) && Double.TryParse(transaction.TransactionControl.GetMetadataValue("SoTienGoc"), out double soTienGoc) ? soTienGoc : 0);
                     sheet.Range[$"J{transactionIndex + row}"].NumberFormat = "#,##0";
                     sheet.Range[$"J{transactionIndex + row}"].CellStyle = borderedStyle;
                     sheet.Range[$"J{transactionIndex + row}"].CellStyle.HorizontalAlignment = ExcelHAlign.HAlignRight;
