@@ -45,13 +45,13 @@ public class ViettelTransactionControlPeriodRepository : DapperTransactionContro
     {
         var transactionControls = await _paymentTransactionControlRepository.GetAllByPeriodAsync(applicationId, period.Id);
         var existIdsTransactionControlNotConfirmed = transactionControls.Where(x => x.StatusEnumObj < PaymentStatusEnum.Confirmed).Select(x => x.Id);
-        var notConfirmedTransactionControls = transactionControls.Where(x => x.StatusEnumObj == PaymentStatusEnum.Confirmed);
-        foreach (var entity in notConfirmedTransactionControls)
+        var confirmedTransactionControls = transactionControls.Where(x => x.StatusEnumObj == PaymentStatusEnum.Confirmed);
+        foreach (var entity in confirmedTransactionControls)
         {
             entity.PeriodId = null;
         }
 
-        await _paymentTransactionControlRepository.SaveAsync(applicationId, notConfirmedTransactionControls);
+        await _paymentTransactionControlRepository.SaveAsync(applicationId, confirmedTransactionControls);
         await _paymentTransactionControlRepository.DeleteAsync(applicationId, existIdsTransactionControlNotConfirmed, actorId);
 
         var filePath = TransactionControlHelper.GetTransactionControlPeriodFilePath(_environment.WebRootPath, "ImportFile", period, "txt");
