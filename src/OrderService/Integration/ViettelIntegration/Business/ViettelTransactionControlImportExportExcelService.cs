@@ -127,7 +127,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
                     else
                     {
                         decimal amount = 0;
-                        if (!decimal.TryParse(cellSoTien.Value.ToString(), out amount))
+                        if (!decimal.TryParse(cellSoTien.Value, out amount))
                         {
                             errorMess += "Số tiền không đúng định dạng ;";
                             isValid = false;
@@ -156,8 +156,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
                         }
                         else
                         {
-                            DateTime now = DateTime.Now;
-                            TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(now);
+                            TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
                             newRecord.SubmittedTime = ngayGiaoDich.AddHours(-utcOffset.Hours);
                         }
                     }
@@ -256,7 +255,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
                     else
                     {
                         decimal amount = 0;
-                        if (!decimal.TryParse(cellSoTienThanhToan.Value.ToString(), out amount))
+                        if (!decimal.TryParse(cellSoTienThanhToan.Value, out amount))
                         {
                             errorMess += "Số tiền thanh toán không đúng định dạng ;";
                             isValid = false;
@@ -291,8 +290,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
                         }
                         else
                         {
-                            DateTime now = DateTime.Now;
-                            TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(now);
+                            TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
                             newRecord.SubmittedTime = ngayGiaoDich.AddHours(-utcOffset.Hours);
                         }
                     }
@@ -701,7 +699,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
             // kiểm tra thead của file
             for (int i = 0; i < columnCount - 1; i++)
             {
-                string headerRow = sheet.Range[$"{columnHeaderSelected[i]}"].Value;
+                string headerRow = sheet.Range[columnHeaderSelected[i]].Value;
                 if (string.IsNullOrEmpty(headerRow))
                 {
                     return false;
