@@ -373,7 +373,7 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
         protected override void HandleFillValueExportExcel(IWorkbook workbook, string fileContent, TransactionControlPeriodEntity period, string typeTransactionControl)
         {
             bool isThuHo = !string.IsNullOrEmpty(typeTransactionControl) && typeTransactionControl == "thuho";
-            List<ViettelTransactionControlResponseModel>? viettelTransactionControlResponseModel = JsonConvert.DeserializeObject<List<ViettelTransactionControlResponseModel>>(fileContent);
+            List<ViettelTransactionControlResponseModel>? listViettelTransactionControlResponseModel = JsonConvert.DeserializeObject<List<ViettelTransactionControlResponseModel>>(fileContent);
             IWorksheet sheet = workbook.Worksheets[0];
 
             IStyle borderedStyle = CreateStyleTableRow(workbook);
@@ -383,11 +383,11 @@ namespace GALREVAN.OrderService.ViettelIntegration.Business
             IRange cellPeriodDateRange = sheet.Range["C6"];
             cellPeriodDateRange.Text = $"Từ ngày {period.FromDate.ToString("dd-MM-yyyy")} đến ngày {period.ToDate.ToString("dd-MM-yyyy")}";
 
-            if (viettelTransactionControlResponseModel != null && viettelTransactionControlResponseModel.Any())
+            if (listViettelTransactionControlResponseModel != null && listViettelTransactionControlResponseModel.Any())
             {
-                for (int transactionIndex = 0; transactionIndex < viettelTransactionControlResponseModel.Count; transactionIndex++)
+                for (int transactionIndex = 0; transactionIndex < listViettelTransactionControlResponseModel.Count; transactionIndex++)
                 {
-                    ViettelTransactionControlResponseModel transaction = viettelTransactionControlResponseModel[transactionIndex];
+                    ViettelTransactionControlResponseModel transaction = listViettelTransactionControlResponseModel[transactionIndex];
                     int row = transactionIndex + 12;
                     int row2 = row + 1;
                     sheet.Range[$"B{transactionIndex + row}"].Text = (transactionIndex + 1).ToString();
